@@ -1,0 +1,26 @@
+using Microsoft.AspNetCore.Builder;
+using Xunit;
+
+namespace ElnoFen.Tests
+{
+    // Starts the stand-in on 127.0.0.1 and points the app's settings at it.
+    public sealed class StubFixture : IAsyncLifetime
+    {
+        private readonly WebApplication _app = StubServer.Create(new[] { "--urls", "http://127.0.0.1:0" });
+        public string BaseUrl { get; private set; } = "";
+
+        public async Task InitializeAsync()
+        {
+            await _app.StartAsync();
+            BaseUrl = _app.Urls.First();
+            Environment.SetEnvironmentVariable("RADIO_BROWSER_URL", BaseUrl);
+            // Favorites go to a fresh per-user data folder.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("elnofen").FullName);
+        }
+
+        public Task DisposeAsync() => _app.DisposeAsync().AsTask();
+    }
+
+    [CollectionDefinition("stub")]
+    public class StubCollection : ICollectionFixture<StubFixture> { }
+}
