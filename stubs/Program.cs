@@ -1,5 +1,5 @@
 // Stand-in for the outside services that the app reaches and that this machine cannot:
-// the Radio Browser station directory. It serves a small data file of its own on a loopback
+// the Radio Browser station directory and the radio streams. It serves a small data file of its own on a loopback
 // address (`dotnet run --project stubs`, or --urls http://127.0.0.1:PORT), really filtering,
 // ordering, limiting and counting clicks. The app reaches it through RADIO_BROWSER_URL.
 using System.Text.Json;
@@ -60,6 +60,45 @@ public static class StubServer
                 s.Clickcount++;
                 return Results.Json(new { ok = true, stationuuid = id, name = s.Name, url = Here(r, s.Url) });
             }
+        });
+
+        // An endless radio stream: a WAV header, then a tone, with ICY titles when asked for.
+        app.MapGet("/stream/{id}", async (string id, HttpContext c) =>
+        {
+            var s = stations.FirstOrDefault(s => s.Stationuuid == id);
+            if (s == null) { c.Response.StatusCode = 404; return; }
+            const int Rate = 8000, MetaInt = Rate / 2;
+            var icy = c.Request.Headers["Icy-MetaData"] == "1";
+            c.Response.ContentType = "audio/wav";
+            c.Response.Headers["icy-name"] = s.Name;
+            if (icy) c.Response.Headers["icy-metaint"] = MetaInt.ToString();
+
+            // 8-bit mono PCM; the sizes say "unknown length".
+            var header = new MemoryStream();
+            var w = new BinaryWriter(header);
+            w.Write("RIFF"u8); w.Write(-1); w.Write("WAVEfmt "u8); w.Write(16); w.Write((short)1); w.Write((short)1);
+            w.Write(Rate); w.Write(Rate); w.Write((short)1); w.Write((short)8); w.Write("data"u8); w.Write(-1);
+            var tone = Enumerable.Range(0, MetaInt).Select(i => (byte)(128 + 60 * Math.Sin(2 * Math.PI * 440 * i / Rate))).ToArray();
+            var text = System.Text.Encoding.UTF8.GetBytes($"StreamTitle='{s.Name} - live tone';");
+            var meta = new byte[1 + (text.Length + 15) / 16 * 16];
+            meta[0] = (byte)((meta.Length - 1) / 16);
+            text.CopyTo(meta, 1);
+
+            // The header counts as stream bytes, so each block is cut where the next title is due.
+            var pending = header.ToArray().Concat(tone).ToArray();
+            // Like radio servers, it sends a burst first so that players start at once, then keeps time.
+            var burst = 32;
+            try
+            {
+                while (!c.RequestAborted.IsCancellationRequested)
+                {
+                    await c.Response.Body.WriteAsync(pending.AsMemory(0, MetaInt), c.RequestAborted);
+                    if (icy) await c.Response.Body.WriteAsync(meta, c.RequestAborted);
+                    pending = pending[MetaInt..].Concat(tone).ToArray();
+                    if (--burst < 0) await Task.Delay(500, c.RequestAborted);
+                }
+            }
+            catch (OperationCanceledException) { }
         });
 
         return app;
