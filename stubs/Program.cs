@@ -1,7 +1,10 @@
 // Stand-in for the outside services that the app reaches and that this machine cannot:
-// the Radio Browser station directory and the radio streams. It serves a small data file of its own on a loopback
-// address (`dotnet run --project stubs`, or --urls http://127.0.0.1:PORT), really filtering,
-// ordering, limiting and counting clicks. The app reaches it through RADIO_BROWSER_URL.
+// the Radio Browser station directory, the radio streams, the public KiwiSDR receiver list and
+// the receivers' own pages (a plain page each, since a receiver is a device). It serves small
+// data files of its own on a loopback address (`dotnet run --project stubs`, or
+// --urls http://127.0.0.1:PORT), really filtering, ordering, limiting and counting clicks. The app reaches it through RADIO_BROWSER_URL and
+// KIWI_LIST_URL.
+using System.Net;
 using System.Text.Json;
 
 public record StubStation(string Stationuuid, string Name, string Country, string Countrycode,
@@ -100,6 +103,19 @@ public static class StubServer
             }
             catch (OperationCanceledException) { }
         });
+
+        // The public receiver list: for each receiver, its fields as comments, then its link.
+        var receivers = Load<List<Dictionary<string, string>>>("receivers.json");
+        app.MapGet("/kiwi/public/", (HttpRequest r) => Results.Content("<html><body>\n" + string.Concat(receivers.Select(rx =>
+            "<div class='cl-entry'>\n"
+            + string.Concat(rx.Where(kv => kv.Key != "id").Select(kv => $"<!-- {kv.Key}={WebUtility.HtmlEncode(kv.Value)} -->\n"))
+            + $"<a href='{Here(r, "/rx/" + rx["id"])}/' target='_blank'>{WebUtility.HtmlEncode(rx["name"])}</a>\n</div>\n"))
+            + "</body></html>", "text/html"));
+
+        // A receiver is a device: its page only shows its name and the frequency it was opened with.
+        app.MapGet("/rx/{id}", (string id, string? f) => receivers.FirstOrDefault(rx => rx["id"] == id) is { } rx
+            ? Results.Content($"<html><body><h1>{WebUtility.HtmlEncode(rx["name"])}</h1><p>Stand-in receiver, f={WebUtility.HtmlEncode(f)}</p></body></html>", "text/html")
+            : Results.NotFound());
 
         return app;
     }

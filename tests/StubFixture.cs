@@ -14,6 +14,7 @@ namespace ElnoFen.Tests
             await _app.StartAsync();
             BaseUrl = _app.Urls.First();
             Environment.SetEnvironmentVariable("RADIO_BROWSER_URL", BaseUrl);
+            Environment.SetEnvironmentVariable("KIWI_LIST_URL", BaseUrl + "/kiwi/public/");
             // Favorites go to a fresh per-user data folder.
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("elnofen").FullName);
         }
