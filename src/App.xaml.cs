@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ElnoFen
+{
+    public partial class App : Application
+    {
+    }
+}
