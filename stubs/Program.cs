@@ -2,8 +2,8 @@
 // the Radio Browser station directory, the radio streams, the public KiwiSDR receiver list and
 // the receivers' own pages (a plain page each, since a receiver is a device). It serves small
 // data files of its own on a loopback address (`dotnet run --project stubs`, or
-// --urls http://127.0.0.1:PORT), really filtering, ordering, limiting and counting clicks. The app reaches it through RADIO_BROWSER_URL and
-// KIWI_LIST_URL.
+// --urls http://127.0.0.1:PORT), really filtering, ordering, limiting and counting clicks.
+// The app reaches it through RADIO_BROWSER_URL and KIWI_LIST_URL.
 using System.Net;
 using System.Text.Json;
 
