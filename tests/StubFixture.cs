@@ -7,14 +7,13 @@ namespace ElnoFen.Tests
     public sealed class StubFixture : IAsyncLifetime
     {
         private readonly WebApplication _app = StubServer.Create(new[] { "--urls", "http://127.0.0.1:0" });
-        public string BaseUrl { get; private set; } = "";
 
         public async Task InitializeAsync()
         {
             await _app.StartAsync();
-            BaseUrl = _app.Urls.First();
-            Environment.SetEnvironmentVariable("RADIO_BROWSER_URL", BaseUrl);
-            Environment.SetEnvironmentVariable("KIWI_LIST_URL", BaseUrl + "/kiwi/public/");
+            var baseUrl = _app.Urls.First();
+            Environment.SetEnvironmentVariable("RADIO_BROWSER_URL", baseUrl);
+            Environment.SetEnvironmentVariable("KIWI_LIST_URL", baseUrl + "/kiwi/public/");
             // Favorites go to a fresh per-user data folder.
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("elnofen").FullName);
         }
